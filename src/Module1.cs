@@ -37,10 +37,10 @@ internal partial class Module1 {
     internal static uint __exit_list_size_app_domain;
 
     [FixedAddressValueType()]
-    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe void* __onexitbegin_app_domain;
 
     [FixedAddressValueType()]
-    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    internal static unsafe void* __onexitend_app_domain;
 
     [FixedAddressValueType()]
     internal static unsafe void* fiberHandle;
@@ -48,6 +48,7 @@ internal partial class Module1 {
     [FixedAddressValueType()]
     internal static int lockDepth;
 
+   [DllImport("InternalDllMain", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
    [SuppressUnmanagedCodeSecurity()]
    public static extern unsafe int InternalDllMain(HINSTANCE__* p0, uint p1, void* p2);
@@ -62,6 +63,7 @@ internal partial class Module1 {
    [SuppressUnmanagedCodeSecurity()]
    public static extern unsafe HINSTANCE__* AfxGetInstanceHandleHelper();
 
+   [DllImport("RawDllMain", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
    [SuppressUnmanagedCodeSecurity()]
    public static extern unsafe int RawDllMain(HINSTANCE__* p0, uint p1, void* p2);
@@ -84,10 +86,10 @@ internal partial class Module1 {
    [SuppressUnmanagedCodeSecurity()]
    public static extern void Sleep(uint p0);
 
-   [DllImport("?PostLanguageLoad@LanguageInformation@@$$FYMXXZ", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-   [MethodImpl(MethodImplOptions.Unmanaged)]
    [SuppressUnmanagedCodeSecurity()]
-   public static extern void ReportStartupError(string p0, Exception p1);
+   public static void ReportStartupError(string p0, Exception p1) {
+      throw new TypeLoadException(p0, p1);
+   }
 
    [DllImport("?PostLanguageLoad@LanguageInformation@@$$FYMXXZ", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
    [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -99,15 +101,16 @@ internal partial class Module1 {
    [SuppressUnmanagedCodeSecurity()]
    public static extern void ShutdownNativeLibrary();
 
-   [DllImport("?PostLanguageLoad@LanguageInformation@@$$FYMXXZ", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-   [MethodImpl(MethodImplOptions.Unmanaged)]
    [SuppressUnmanagedCodeSecurity()]
-   public static extern void ReportNestedException(Exception p0, Exception p1);
+   public static void ReportNestedException(Exception p0, Exception p1) {
+      throw new AggregateException(p0, p1);
+   }
 
-   [DllImport("?ProcessExit@@YMXXZ", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-   [MethodImpl(MethodImplOptions.Unmanaged)]
    [SuppressUnmanagedCodeSecurity()]
-   public static extern void RegisterUnloadHandler(System.EventHandler p0);
+   public static void RegisterUnloadHandler(System.EventHandler p0) {
+      AppDomain.CurrentDomain.DomainUnload += p0;
+      AppDomain.CurrentDomain.ProcessExit += p0;
+   }
 
    [DllImport("_cexit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
    [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -632,7 +635,7 @@ internal static void DecrementLockDepth() {
 }
 
 /// <summary>
-/// 128 bytes hold 32 four-byte entries, which matches bn = 32 on a 32-bit process. The begin and
+/// The block holds 32 pointer-sized entries, which matches bn = 32. The begin and
 /// end pointers start out equal, meaning the list is empty. The block is stored encoded and must be
 /// decoded before use.
 /// </summary>
@@ -641,7 +644,7 @@ internal unsafe static int _initatexit_m() {
     bool _new_block = true;
     int _ret = 0;
     if (EnsureAndCheckFiber() == _new_block) {
-        bo = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
+        bo = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
         bp = bo;
         bn = 32u;
         _ret = 1;
@@ -657,7 +660,7 @@ internal unsafe static int _initatexit_m() {
 internal unsafe static int _initatexit_app_domain() {
     bool _new_block = true;
     if (EnsureAndCheckFiber() == _new_block) {
-        __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
+        __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
         __onexitend_app_domain = __onexitbegin_app_domain;
         __exit_list_size_app_domain = 32u;
     }
