@@ -817,7 +817,7 @@ internal unsafe static CSCompilerWrapper* CopyCompilerSettings(CSCompilerWrapper
     *(byte*)((IntPtr)p + 5) = *(byte*)((IntPtr)t + 5);
     *(byte*)((IntPtr)p + 6) = *(byte*)((IntPtr)t + 6);
     *(int*)((IntPtr)p + 8) = *(int*)((IntPtr)t + 8);
-    ConcatStdHandle((std.LargeBlock*)((IntPtr)p + 12), (std.LargeBlock*)((IntPtr)t + 12));
+    AssignStdHandle((std.LargeBlock*)((IntPtr)p + 12), (std.LargeBlock*)((IntPtr)t + 12));
     *(int*)((IntPtr)p + 40) = *(int*)((IntPtr)t + 40);
     IntPtr target = new IntPtr(*(int*)((IntPtr)t + 44));
     GCHandle handle = (GCHandle)target;
@@ -825,7 +825,7 @@ internal unsafe static CSCompilerWrapper* CopyCompilerSettings(CSCompilerWrapper
     IntPtr ptr = new IntPtr(*(int*)((IntPtr)p + 44));
     GCHandle handle2 = (GCHandle)ptr;
     handle2.Target = managerObj;
-    ConcatAtlString((ATL.SmallBlock*)((IntPtr)p + 48), (ATL.SmallBlock*)((IntPtr)t + 48));
+    AssignAtlString((ATL.SmallBlock*)((IntPtr)p + 48), (ATL.SmallBlock*)((IntPtr)t + 48));
     return p;
 }
 

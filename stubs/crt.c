@@ -35,6 +35,6 @@ static void *assign_string(char **p, char *const *t) {
     return p;
 }
 
-void *ConcatStdHandle(char **p, char **t) { return assign_string(p, t); }
+void *AssignStdHandle(char **p, char **t) { return assign_string(p, t); }
 
-void *ConcatAtlString(char **p, char **t) { return assign_string(p, t); }
+void *AssignAtlString(char **p, char **t) { return assign_string(p, t); }
