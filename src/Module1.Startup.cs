@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using b;
+using CrtImplementationDetails;
 
 internal partial class Module1 {
     internal enum __enative_startup_state {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using b;
+using CrtImplementationDetails;
 using Xunit;
 
 public unsafe class LifecycleTests {

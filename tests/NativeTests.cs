@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using b;
+using CrtImplementationDetails;
 using Xunit;
 
 public unsafe class NativeTests {
