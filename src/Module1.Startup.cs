@@ -12,25 +12,25 @@ internal partial class Module1 {
     }
 
     [FixedAddressValueType()]
-    internal static int bd;
+    internal static int loadCount;
 
     [FixedAddressValueType()]
-    internal static bool ba;
+    internal static bool rawDllMainAttached;
 
     [FixedAddressValueType()]
-    internal static bool bc;
+    internal static bool postDllMainAttached;
 
     [FixedAddressValueType()]
-    internal static bool bg;
+    internal static bool cexitPending;
 
     [FixedAddressValueType()]
-    internal static uint bn;
+    internal static uint __exit_list_size;
 
     [FixedAddressValueType()]
-    internal static unsafe void* bo;
+    internal static unsafe void* __onexitbegin_m;
 
     [FixedAddressValueType()]
-    internal static unsafe void* bp;
+    internal static unsafe void* __onexitend_m;
 
     [FixedAddressValueType()]
     internal static uint __native_dllmain_reason = uint.MaxValue;
@@ -64,7 +64,7 @@ static unsafe Module1() {
 /// the unload events.
 /// </summary>
 [DebuggerStepThrough()]
-internal unsafe static void fc(LanguageSupport* p) {
+internal unsafe static void InitializeModule(LanguageSupport* p) {
     ResetAppExitRegistered();
     ResetExitCallbackInvoked();
     ResetStartupFlag();
@@ -85,21 +85,21 @@ internal unsafe static void fc(LanguageSupport* p) {
 /// The process part: the exit list with the raw DLL attach, then the MFC attach, whose detach is
 /// registered on that list. Each part runs once until RunNativeExitCallback clears its flag.
 /// </summary>
-internal unsafe static void eo() {
-    if (el() && !ba) {
+internal unsafe static void InitializeProcess() {
+    if (HasRawDllMain() && !rawDllMainAttached) {
         _initatexit_m();
         RegisterRawExitCallback();
-        ba = true;
+        rawDllMainAttached = true;
     }
-    if (em() && !bc && __native_startup_state == __enative_startup_state.__uninitialized) {
+    if (HasPostDllMain() && !postDllMainAttached && __native_startup_state == __enative_startup_state.__uninitialized) {
         __native_startup_state = __enative_startup_state.__initializing;
         fixed (PostDllMain* block = &postDllMain) {
             InitializePostDllMain(block);
         }
         _atexit_m(&UninitializePostDllMainAtExit);
         __native_startup_state = __enative_startup_state.__initialized;
-        bc = true;
-        bg = true;
+        postDllMainAttached = true;
+        cexitPending = true;
     }
 }
 
@@ -109,15 +109,15 @@ internal unsafe static void UninitializePostDllMainAtExit() {
     }
 }
 
-internal static bool el() {
+internal static bool HasRawDllMain() {
     return true;
 }
 
-internal static bool em() {
+internal static bool HasPostDllMain() {
     return true;
 }
 
-internal unsafe static void ff() {
+internal unsafe static void UninitializeProcess() {
     RunNativeExitCallback(null);
 }
 
@@ -150,16 +150,16 @@ internal unsafe static int _atexit_m(delegate*<void> f) {
     int _ret = -1;
     if (TryEnterFiberLock()) {
         try {
-            IntPtr* begin = (IntPtr*)_decode_pointer(bo);
-            IntPtr* end = (IntPtr*)_decode_pointer(bp);
-            if (end - begin == bn) {
-                begin = (IntPtr*)Marshal.ReAllocHGlobal((IntPtr)begin, (IntPtr)(2 * bn * IntPtr.Size)).ToPointer();
-                end = begin + bn;
-                bn *= 2;
-                bo = _encode_pointer(begin);
+            IntPtr* begin = (IntPtr*)_decode_pointer(__onexitbegin_m);
+            IntPtr* end = (IntPtr*)_decode_pointer(__onexitend_m);
+            if (end - begin == __exit_list_size) {
+                begin = (IntPtr*)Marshal.ReAllocHGlobal((IntPtr)begin, (IntPtr)(2 * __exit_list_size * IntPtr.Size)).ToPointer();
+                end = begin + __exit_list_size;
+                __exit_list_size *= 2;
+                __onexitbegin_m = _encode_pointer(begin);
             }
             *end = (IntPtr)_encode_pointer((void*)f);
-            bp = _encode_pointer(end + 1);
+            __onexitend_m = _encode_pointer(end + 1);
             _ret = 0;
         } finally {
             TryExitFiberLock();
@@ -169,7 +169,7 @@ internal unsafe static int _atexit_m(delegate*<void> f) {
 }
 
 internal unsafe static void _exit_callback() {
-    RunExitList(ref bo, ref bp);
+    RunExitList(ref __onexitbegin_m, ref __onexitend_m);
 }
 
 internal unsafe static void _app_exit_callback() {

@@ -384,8 +384,8 @@ internal static unsafe int IgnoreCookie(void* cookie) {
 }
 
 internal static bool ShouldRunNativeExit() {
-    return (el() && !ba) ||
-           (em() && !bc && __native_startup_state == __enative_startup_state.__uninitialized);
+    return (HasRawDllMain() && !rawDllMainAttached) ||
+           (HasPostDllMain() && !postDllMainAttached && __native_startup_state == __enative_startup_state.__uninitialized);
 }
 
 internal static void ResetAppExitRegistered() {
@@ -418,7 +418,7 @@ internal static void ResetProgressStateA() {
 
 internal unsafe static void FailAppDomainInit(LanguageSupport* p) {
     SetHandleMessage((NativeHandle*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-    eo();
+    InitializeProcess();
 }
 
 [DebuggerStepThrough()]
@@ -433,18 +433,18 @@ internal static void RunAppExitCallback() {
 
 /// <summary>
 /// Order matters here. The exit callbacks run first. _cexit runs and the startup state is reset to
-/// uninitialized only when bg is set, and bg is cleared at the same point so this step happens at
-/// most once.
+/// uninitialized only when cexitPending is set, and cexitPending is cleared at the same point so
+/// this step happens at most once.
 /// </summary>
 internal unsafe static int RunNativeExitCallback(void* cookie) {
     _exit_callback();
-    ba = false;
-    if (bg) {
+    rawDllMainAttached = false;
+    if (cexitPending) {
         _cexit();
         __native_startup_state = __enative_startup_state.__uninitialized;
-        bg = false;
+        cexitPending = false;
     }
-    bc = false;
+    postDllMainAttached = false;
     return 0;
 }
 
@@ -456,12 +456,12 @@ internal unsafe static int RunNativeExitCallback(void* cookie) {
 [PrePrepareMethod()]
 internal static void OnAppDomainUnload(object source, EventArgs arguments) {
     if (appExitRegistered != 0 && Interlocked.Exchange(ref exitCallbackInvoked, 1) == 0) {
-        // The decrement result is captured before the callback runs. ff therefore runs only for
-        // the call that drops bd to zero, whatever the callback does to bd.
-        bool s02 = Interlocked.Decrement(ref bd) == 0;
+        // The decrement result is captured before the callback runs. UninitializeProcess therefore
+        // runs only for the call that drops loadCount to zero, whatever the callback does to it.
+        bool s02 = Interlocked.Decrement(ref loadCount) == 0;
         _app_exit_callback();
         if (s02) {
-            ff();
+            UninitializeProcess();
         }
     }
 }
@@ -474,10 +474,10 @@ internal static void OnAppDomainUnload(object source, EventArgs arguments) {
 [DebuggerStepThrough()]
 internal unsafe static void ReleaseLoadReference(LanguageSupport* p, Exception innerException) {
     try {
-        bool s2c0 = Interlocked.Decrement(ref bd) == 0;
+        bool s2c0 = Interlocked.Decrement(ref loadCount) == 0;
         RunAppExitCallback();
         if (s2c0) {
-            ff();
+            UninitializeProcess();
         }
     } catch (Exception s2c1) {
         ReportNestedException(innerException, s2c1);
@@ -487,9 +487,9 @@ internal unsafe static void ReleaseLoadReference(LanguageSupport* p, Exception i
 }
 
 /// <summary>
-/// Sets the failure message first so that any error raised by fc is reported with it. The increment
-/// of bd sits in an empty try with a finally so it cannot be interrupted by a thread abort. sup0c0
-/// records that the increment happened, and only then is the count released.
+/// Sets the failure message first so that any error raised by InitializeModule is reported with it.
+/// The increment of loadCount sits in an empty try with a finally so it cannot be interrupted by a
+/// thread abort. sup0c0 records that the increment happened, and only then is the count released.
 /// </summary>
 [DebuggerStepThrough()]
 [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -501,10 +501,10 @@ internal unsafe static void LoadNativeModule(LanguageSupport* p) {
         RuntimeHelpers.PrepareConstrainedRegions();
         try {
         } finally {
-            Interlocked.Increment(ref bd);
+            Interlocked.Increment(ref loadCount);
             sup0c0 = true;
         }
-        fc(p);
+        InitializeModule(p);
     } catch (Exception s2c3) {
         if (sup0c0) {
             ReleaseLoadReference(p, s2c3);
@@ -635,7 +635,7 @@ internal static void DecrementLockDepth() {
 }
 
 /// <summary>
-/// The block holds 32 pointer-sized entries, which matches bn = 32. The begin and
+/// The block holds 32 pointer-sized entries, which matches __exit_list_size = 32. The begin and
 /// end pointers start out equal, meaning the list is empty. The block is stored encoded and must be
 /// decoded before use.
 /// </summary>
@@ -644,9 +644,9 @@ internal unsafe static int _initatexit_m() {
     bool _new_block = true;
     int _ret = 0;
     if (EnsureAndCheckFiber() == _new_block) {
-        bo = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
-        bp = bo;
-        bn = 32u;
+        __onexitbegin_m = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
+        __onexitend_m = __onexitbegin_m;
+        __exit_list_size = 32u;
         _ret = 1;
     }
     return _ret;

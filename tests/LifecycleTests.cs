@@ -35,9 +35,9 @@ public unsafe class LifecycleTests {
 
     [Fact]
     public void FirstUseLoadsTheModuleOnce() {
-        Assert.Equal(1, Module1.bd);
+        Assert.Equal(1, Module1.loadCount);
         Assert.Equal(1, Module1.appExitRegistered);
-        Assert.True(Module1.ba && Module1.bc && Module1.bg);
+        Assert.True(Module1.rawDllMainAttached && Module1.postDllMainAttached && Module1.cexitPending);
         Assert.Equal(Module1.__enative_startup_state.__initialized, Module1.__native_startup_state);
         Assert.True(Module1.HasFiberValue());
         fixed (PostDllMain* block = &Module1.postDllMain) {
@@ -53,7 +53,7 @@ public unsafe class LifecycleTests {
         File.Copy(typeof(Module1).Assembly.Location, Path.Combine(dir, "Program.dll"));
         File.Copy(typeof(LifecycleTests).Assembly.Location, Path.Combine(dir, "Program.Tests.dll"));
         AppDomain domain = AppDomain.CreateDomain("no stand-in", null, new AppDomainSetup { ApplicationBase = dir });
-        var e = Assert.Throws<TypeInitializationException>(() => domain.DoCallBack(() => _ = Module1.bd));
+        var e = Assert.Throws<TypeInitializationException>(() => domain.DoCallBack(() => _ = Module1.loadCount));
         AppDomain.Unload(domain);
         Directory.Delete(dir, true);
         var load = Assert.IsType<TypeLoadException>(e.InnerException);
@@ -68,7 +68,7 @@ public unsafe class LifecycleTests {
             try {
                 Module1.ReleaseLoadReference(null, new Exception("load"));
             } catch (AggregateException e) {
-                Record($"{e.InnerExceptions[0].Message}, {e.InnerExceptions[1].Message}; {Module1.bd}");
+                Record($"{e.InnerExceptions[0].Message}, {e.InnerExceptions[1].Message}; {Module1.loadCount}");
             }
         }));
     }
@@ -78,7 +78,7 @@ public unsafe class LifecycleTests {
         Assert.Equal("callback;__uninitialized False False False False 0", RunInNewDomain(() => {
             Module1._atexit_m(&RecordCallback);
             AppDomain.CurrentDomain.DomainUnload += (source, arguments) => Record(
-                $"{Module1.__native_startup_state} {Module1.ba} {Module1.bc} {Module1.bg} {Module1.HasFiberValue()} {Module1.bd}");
+                $"{Module1.__native_startup_state} {Module1.rawDllMainAttached} {Module1.postDllMainAttached} {Module1.cexitPending} {Module1.HasFiberValue()} {Module1.loadCount}");
         }));
     }
 
@@ -92,7 +92,7 @@ public unsafe class LifecycleTests {
             Module1.FreeNativeHandle(&languageSupport);
             Module1.OnAppDomainUnload(null, EventArgs.Empty);
             Record(Module1.__onexitbegin_app_domain == null ? "app list run, " : "app list kept, ");
-            Record(Module1.bo != null ? "process list kept" : "process list run");
+            Record(Module1.__onexitbegin_m != null ? "process list kept" : "process list run");
         }));
     }
 
@@ -104,7 +104,7 @@ public unsafe class LifecycleTests {
             for (int i = 0; i < 39; i++) {
                 Module1._atexit_m(&RecordCallback);
             }
-            Record($"{Module1.bn} ");
+            Record($"{Module1.__exit_list_size} ");
         }));
     }
 

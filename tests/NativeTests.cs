@@ -5,7 +5,7 @@ using Xunit;
 
 public unsafe class NativeTests {
     private static long ProcessExitListLength() {
-        return ((byte*)Module1._decode_pointer(Module1.bp) - (byte*)Module1._decode_pointer(Module1.bo)) / IntPtr.Size;
+        return ((byte*)Module1._decode_pointer(Module1.__onexitend_m) - (byte*)Module1._decode_pointer(Module1.__onexitbegin_m)) / IntPtr.Size;
     }
 
     [Fact]
@@ -50,9 +50,9 @@ public unsafe class NativeTests {
     [Fact]
     public void StartupQueriesAnswerForTheLoadedModule() {
         Assert.False(Module1.ShouldRunNativeExit());
-        Module1.ba = false;
+        Module1.rawDllMainAttached = false;
         bool processPartMissing = Module1.ShouldRunNativeExit();
-        Module1.ba = true;
+        Module1.rawDllMainAttached = true;
         Assert.True(processPartMissing);
         Assert.Equal(0, Module1.IgnoreCookie(null));
         Assert.Equal(0, Module1._AfxInitManaged());

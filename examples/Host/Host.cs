@@ -6,7 +6,7 @@ using CSharpCompiler;
 
 internal static unsafe class Host {
     private static void Main() {
-        Console.WriteLine($"Module loaded {Module1.bd} time(s), startup state {Module1.__native_startup_state}");
+        Console.WriteLine($"Module loaded {Module1.loadCount} time(s), startup state {Module1.__native_startup_state}");
         Module1._atexit_m(&OnModuleUnload);
 
         CSCompilerWrapper* source = NewCompilerWrapper(new CSCompilerManager());
