@@ -122,8 +122,8 @@ internal unsafe static void UninitializeProcess() {
 }
 
 [DebuggerStepThrough()]
-internal static object fs() {
-    ValueType value = GetFiberValue();
+internal static object GetLockObject() {
+    ValueType value = GetLockHandle();
     if (value != null) {
         return ((GCHandle)value).Target;
     }
@@ -131,14 +131,14 @@ internal static object fs() {
 }
 
 [DebuggerStepThrough()]
-internal unsafe static void fr(object o) {
-    fiberHandle = GCHandle.ToIntPtr(GCHandle.Alloc(o)).ToPointer();
+internal unsafe static void SetLockObject(object o) {
+    lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(o)).ToPointer();
 }
 
 [DebuggerStepThrough()]
-internal unsafe static void ft() {
-    GCHandle.FromIntPtr(new IntPtr(fiberHandle)).Free();
-    fiberHandle = null;
+internal unsafe static void FreeLockHandle() {
+    GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
+    lockHandle = null;
 }
 
 /// <summary>
@@ -148,7 +148,7 @@ internal unsafe static void ft() {
 [DebuggerStepThrough()]
 internal unsafe static int _atexit_m(delegate*<void> f) {
     int _ret = -1;
-    if (TryEnterFiberLock()) {
+    if (TryEnterLock()) {
         try {
             IntPtr* begin = (IntPtr*)_decode_pointer(__onexitbegin_m);
             IntPtr* end = (IntPtr*)_decode_pointer(__onexitend_m);
@@ -162,7 +162,7 @@ internal unsafe static int _atexit_m(delegate*<void> f) {
             __onexitend_m = _encode_pointer(end + 1);
             _ret = 0;
         } finally {
-            TryExitFiberLock();
+            TryExitLock();
         }
     }
     return _ret;

@@ -43,7 +43,7 @@ internal partial class Module1 {
     internal static unsafe void* __onexitend_app_domain;
 
     [FixedAddressValueType()]
-    internal static unsafe void* fiberHandle;
+    internal static unsafe void* lockHandle;
 
     [FixedAddressValueType()]
     internal static int lockDepth;
@@ -564,21 +564,20 @@ internal unsafe static string GetHandleMessage(NativeHandle* p) {
 }
 
 /// <summary>
-/// Returns null when no fiber handle is stored. Otherwise it returns the GCHandle itself boxed as a
+/// Returns null when no lock handle is stored. Otherwise it returns the GCHandle itself boxed as a
 /// ValueType, not its target.
 /// </summary>
 [DebuggerStepThrough()]
-internal unsafe static ValueType GetFiberValue() {
-    if (fiberHandle != null) {
-        IntPtr ptr = new IntPtr(fiberHandle);
-        return (ValueType)GCHandle.FromIntPtr(ptr);
+internal unsafe static ValueType GetLockHandle() {
+    if (lockHandle != null) {
+        return GCHandle.FromIntPtr(new IntPtr(lockHandle));
     }
     return null;
 }
 
 [DebuggerStepThrough()]
-internal static bool HasFiberValue() {
-    return fs() != null;
+internal static bool HasLockObject() {
+    return GetLockObject() != null;
 }
 
 /// <summary>
@@ -586,51 +585,51 @@ internal static bool HasFiberValue() {
 /// incremented, so the first call leaves it at 1.
 /// </summary>
 [DebuggerStepThrough()]
-internal unsafe static void EnsureFiberValue() {
-    if (!HasFiberValue()) {
-        object sup0c0 = new object();
-        fiberHandle = null;
-        fr(sup0c0);
+internal unsafe static void EnsureLockObject() {
+    if (!HasLockObject()) {
+        lockHandle = null;
+        SetLockObject(new object());
         lockDepth = 0;
     }
     lockDepth++;
 }
 
 [DebuggerStepThrough()]
-internal static bool TryEnterFiberLock() {
+internal static bool TryEnterLock() {
     bool sup0c0 = false;
-    if (HasFiberValue()) {
-        Monitor.Enter(fs());
+    if (HasLockObject()) {
+        Monitor.Enter(GetLockObject());
         sup0c0 = true;
     }
     return sup0c0;
 }
 
 [DebuggerStepThrough()]
-internal static bool TryExitFiberLock() {
+internal static bool TryExitLock() {
     bool sup0c0 = false;
-    if (HasFiberValue()) {
-        Monitor.Exit(fs());
+    if (HasLockObject()) {
+        Monitor.Exit(GetLockObject());
         sup0c0 = true;
     }
     return sup0c0;
 }
 
 [DebuggerStepThrough()]
-internal static bool EnsureAndCheckFiber() {
-    EnsureFiberValue();
-    return HasFiberValue();
+internal static bool EnsureAndCheckLock() {
+    EnsureLockObject();
+    return HasLockObject();
 }
 
 /// <summary>
-/// Each EnsureFiberValue must be paired with one call here. ft runs when the count returns to zero,
-/// so an extra call would push lockDepth below zero and ft would not run.
+/// Each EnsureLockObject must be paired with one call here. FreeLockHandle runs when the count
+/// returns to zero, so an extra call would push lockDepth below zero and FreeLockHandle would not
+/// run.
 /// </summary>
 [DebuggerStepThrough()]
 internal static void DecrementLockDepth() {
     lockDepth--;
     if (lockDepth == 0) {
-        ft();
+        FreeLockHandle();
     }
 }
 
@@ -643,7 +642,7 @@ internal static void DecrementLockDepth() {
 internal unsafe static int _initatexit_m() {
     bool _new_block = true;
     int _ret = 0;
-    if (EnsureAndCheckFiber() == _new_block) {
+    if (EnsureAndCheckLock() == _new_block) {
         __onexitbegin_m = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
         __onexitend_m = __onexitbegin_m;
         __exit_list_size = 32u;
@@ -659,7 +658,7 @@ internal unsafe static int _initatexit_m() {
 [DebuggerStepThrough()]
 internal unsafe static int _initatexit_app_domain() {
     bool _new_block = true;
-    if (EnsureAndCheckFiber() == _new_block) {
+    if (EnsureAndCheckLock() == _new_block) {
         __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
         __onexitend_app_domain = __onexitbegin_app_domain;
         __exit_list_size_app_domain = 32u;

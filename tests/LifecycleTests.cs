@@ -39,7 +39,7 @@ public unsafe class LifecycleTests {
         Assert.Equal(1, Module1.appExitRegistered);
         Assert.True(Module1.rawDllMainAttached && Module1.postDllMainAttached && Module1.cexitPending);
         Assert.Equal(Module1.__enative_startup_state.__initialized, Module1.__native_startup_state);
-        Assert.True(Module1.HasFiberValue());
+        Assert.True(Module1.HasLockObject());
         fixed (PostDllMain* block = &Module1.postDllMain) {
             Assert.Equal(1, *(int*)block);
             Assert.Equal(0x10000000, *(int*)((byte*)block + 4));
@@ -78,7 +78,7 @@ public unsafe class LifecycleTests {
         Assert.Equal("callback;__uninitialized False False False False 0", RunInNewDomain(() => {
             Module1._atexit_m(&RecordCallback);
             AppDomain.CurrentDomain.DomainUnload += (source, arguments) => Record(
-                $"{Module1.__native_startup_state} {Module1.rawDllMainAttached} {Module1.postDllMainAttached} {Module1.cexitPending} {Module1.HasFiberValue()} {Module1.loadCount}");
+                $"{Module1.__native_startup_state} {Module1.rawDllMainAttached} {Module1.postDllMainAttached} {Module1.cexitPending} {Module1.HasLockObject()} {Module1.loadCount}");
         }));
     }
 
@@ -111,15 +111,15 @@ public unsafe class LifecycleTests {
     [Fact]
     public void LockPairsUpAndIsFreedAtDepthZero() {
         Assert.Equal("True True True 2 False -1", RunInNewDomain(() => {
-            object lockObject = Module1.fs();
-            Module1.EnsureFiberValue();
-            bool entered = Module1.TryEnterFiberLock() && Monitor.IsEntered(lockObject);
-            bool exited = Module1.TryExitFiberLock() && !Monitor.IsEntered(lockObject);
+            object lockObject = Module1.GetLockObject();
+            Module1.EnsureLockObject();
+            bool entered = Module1.TryEnterLock() && Monitor.IsEntered(lockObject);
+            bool exited = Module1.TryExitLock() && !Monitor.IsEntered(lockObject);
             Module1.DecrementLockDepth();
-            Record($"{entered} {exited} {Module1.fs() == lockObject} {Module1.lockDepth} ");
+            Record($"{entered} {exited} {Module1.GetLockObject() == lockObject} {Module1.lockDepth} ");
             Module1.DecrementLockDepth();
             Module1.DecrementLockDepth();
-            Record($"{Module1.HasFiberValue()} {Module1._atexit_m(&RecordCallback)}");
+            Record($"{Module1.HasLockObject()} {Module1._atexit_m(&RecordCallback)}");
         }));
     }
 }

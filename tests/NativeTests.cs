@@ -60,9 +60,9 @@ public unsafe class NativeTests {
 
     [Fact]
     public void ResolvedMethodTokenCallsTheMethod() {
-        int token = typeof(Module1).GetMethod("fs", BindingFlags.Static | BindingFlags.NonPublic).MetadataToken;
+        int token = typeof(Module1).GetMethod("GetLockObject", BindingFlags.Static | BindingFlags.NonPublic).MetadataToken;
         var method = (delegate*<object>)Module1.ResolveMethodPointer((delegate*<void*>)token);
-        Assert.Same(Module1.fs(), method());
+        Assert.Same(Module1.GetLockObject(), method());
     }
 
     [Fact]
