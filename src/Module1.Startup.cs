@@ -73,8 +73,8 @@ internal unsafe static void InitializeModule(LanguageSupport* p) {
     ResetProgressStateD();
     ResetProgressStateA();
     startupFlag = AppDomain.CurrentDomain.IsDefaultAppDomain();
-    if (ShouldRunNativeExit()) {
-        FailAppDomainInit(p);
+    if (NeedsProcessInitialization()) {
+        InitializeDefaultAppDomain(p);
     }
     _initatexit_app_domain();
     appExitRegistered = 1;

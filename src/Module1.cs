@@ -383,7 +383,7 @@ internal static unsafe int IgnoreCookie(void* cookie) {
     return 0;
 }
 
-internal static bool ShouldRunNativeExit() {
+internal static bool NeedsProcessInitialization() {
     return (HasRawDllMain() && !rawDllMainAttached) ||
            (HasPostDllMain() && !postDllMainAttached && __native_startup_state == __enative_startup_state.__uninitialized);
 }
@@ -416,7 +416,7 @@ internal static void ResetProgressStateA() {
     progressStateA = Progress.State.Ready;
 }
 
-internal unsafe static void FailAppDomainInit(LanguageSupport* p) {
+internal unsafe static void InitializeDefaultAppDomain(LanguageSupport* p) {
     SetHandleMessage((NativeHandle*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
     InitializeProcess();
 }

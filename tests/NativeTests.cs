@@ -49,9 +49,9 @@ public unsafe class NativeTests {
 
     [Fact]
     public void StartupQueriesAnswerForTheLoadedModule() {
-        Assert.False(Module1.ShouldRunNativeExit());
+        Assert.False(Module1.NeedsProcessInitialization());
         Module1.rawDllMainAttached = false;
-        bool processPartMissing = Module1.ShouldRunNativeExit();
+        bool processPartMissing = Module1.NeedsProcessInitialization();
         Module1.rawDllMainAttached = true;
         Assert.True(processPartMissing);
         Assert.Equal(0, Module1.IgnoreCookie(null));
