@@ -883,7 +883,7 @@ internal unsafe static void DeleteXmlHelper(IXmlHelper* instance) {
 /// free a handle that may have been reused.
 /// </summary>
 [DebuggerStepThrough()]
-internal unsafe static void FreeUHandle(ManagerHandle* p) {
+internal unsafe static void FreeManagerHandle(ManagerHandle* p) {
     IntPtr target = new IntPtr(*(int*)p);
     GCHandle handle = (GCHandle)target;
     handle.Free();
@@ -897,7 +897,7 @@ internal unsafe static CSCompilerManager GetCSCompilerManager(ManagerHandle* p) 
 }
 
 [DebuggerStepThrough()]
-internal unsafe static void FreeVHandle(HelperHandle* p) {
+internal unsafe static void FreeHelperHandle(HelperHandle* p) {
     IntPtr target = new IntPtr(*(int*)p);
     GCHandle handle = (GCHandle)target;
     handle.Free();

@@ -66,9 +66,9 @@ public unsafe class WrapperTests {
         Assert.Equal(0x2000, *(int*)(copy + 40));
         Assert.Equal("Hello.exe", Marshal.PtrToStringAnsi(*(IntPtr*)(copy + 48)));
         Assert.Equal(copyHandle, *(int*)(copy + 44));
-        Module1.FreeUHandle((ManagerHandle*)(source + 44));
+        Module1.FreeManagerHandle((ManagerHandle*)(source + 44));
         Assert.Same(manager, Module1.GetCSCompilerManager((ManagerHandle*)(copy + 44)));
-        Module1.FreeUHandle((ManagerHandle*)(copy + 44));
+        Module1.FreeManagerHandle((ManagerHandle*)(copy + 44));
     }
 
     [Fact]
@@ -96,19 +96,19 @@ public unsafe class WrapperTests {
         Assert.True(Module1.GetManagementErrors((CLZManagementWrapper*)wrapper) == wrapper + 12);
         Assert.True(Module1.GetManagementWarnings((CLZManagementWrapper*)wrapper) == wrapper + 40);
         Assert.Same(helper, Module1.GetCLZManagementHelper((HelperHandle*)(wrapper + 4)));
-        Module1.FreeVHandle((HelperHandle*)(wrapper + 4));
+        Module1.FreeHelperHandle((HelperHandle*)(wrapper + 4));
     }
 
     [Fact]
     public void FreedHandleSlotsAreZeroSoASecondFreeFails() {
         byte* compiler = (byte*)NewCompilerWrapper(new CSCompilerManager());
-        Module1.FreeUHandle((ManagerHandle*)(compiler + 44));
+        Module1.FreeManagerHandle((ManagerHandle*)(compiler + 44));
         Assert.Equal(0, *(int*)(compiler + 44));
-        Assert.Throws<InvalidOperationException>(() => Module1.FreeUHandle((ManagerHandle*)(compiler + 44)));
+        Assert.Throws<InvalidOperationException>(() => Module1.FreeManagerHandle((ManagerHandle*)(compiler + 44)));
         byte* management = NewBlock(68);
         *(int*)(management + 4) = (int)GCHandle.ToIntPtr(GCHandle.Alloc(new CLZManagementHelper()));
-        Module1.FreeVHandle((HelperHandle*)(management + 4));
+        Module1.FreeHelperHandle((HelperHandle*)(management + 4));
         Assert.Equal(0, *(int*)(management + 4));
-        Assert.Throws<InvalidOperationException>(() => Module1.FreeVHandle((HelperHandle*)(management + 4)));
+        Assert.Throws<InvalidOperationException>(() => Module1.FreeHelperHandle((HelperHandle*)(management + 4)));
     }
 }

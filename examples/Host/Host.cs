@@ -31,7 +31,7 @@ internal static unsafe class Host {
         Module1.CommitManagementTransaction(management);
         Console.WriteLine($"Helper: saved {helper.savedProjectInfo}, committed {helper.committedTransactions}, " +
             $"FIPS mode {Module1.IsManagementInFipsMode(management)}");
-        Module1.FreeVHandle((HelperHandle*)((byte*)management + 4));
+        Module1.FreeHelperHandle((HelperHandle*)((byte*)management + 4));
         Module1.DeleteBuffer(management);
     }
 
@@ -54,7 +54,7 @@ internal static unsafe class Host {
     }
 
     private static void FreeCompilerWrapper(CSCompilerWrapper* wrapper) {
-        Module1.FreeUHandle((ManagerHandle*)((byte*)wrapper + 44));
+        Module1.FreeManagerHandle((ManagerHandle*)((byte*)wrapper + 44));
         Marshal.FreeHGlobal(*(IntPtr*)((byte*)wrapper + 12));
         Marshal.FreeHGlobal(*(IntPtr*)((byte*)wrapper + 48));
         Module1.DeleteBuffer(wrapper);
