@@ -640,10 +640,9 @@ internal static void DecrementLockDepth() {
 /// </summary>
 [DebuggerStepThrough()]
 internal unsafe static int _initatexit_m() {
-    bool _new_block = true;
     int _ret = 0;
-    if (EnsureAndCheckLock() == _new_block) {
-        __onexitbegin_m = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
+    if (EnsureAndCheckLock()) {
+        __onexitbegin_m = _encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
         __onexitend_m = __onexitbegin_m;
         __exit_list_size = 32u;
         _ret = 1;
@@ -657,9 +656,8 @@ internal unsafe static int _initatexit_m() {
 /// </summary>
 [DebuggerStepThrough()]
 internal unsafe static int _initatexit_app_domain() {
-    bool _new_block = true;
-    if (EnsureAndCheckLock() == _new_block) {
-        __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
+    if (EnsureAndCheckLock()) {
+        __onexitbegin_app_domain = _encode_pointer(Marshal.AllocHGlobal(32 * IntPtr.Size).ToPointer());
         __onexitend_app_domain = __onexitbegin_app_domain;
         __exit_list_size_app_domain = 32u;
     }
